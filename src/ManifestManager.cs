@@ -277,7 +277,7 @@ public static class ManifestManager
                 while (!operation.isDone)
                 {
                     float currentFileProgress = request.downloadProgress;
-                    float totalProgress = (float)(currentDownloadedBytes + request.downloadedBytes) / totalBytesToDownload;
+                    float totalProgress = (float)(currentDownloadedBytes + (long)request.downloadedBytes) / totalBytesToDownload;
                     progressBar.value = totalProgress;
                     fileNameText.text = $"Baixando {Path.GetFileName(fileName)}";
                     progressPercentText.text = $"{(totalProgress * 100f):F1}%";
