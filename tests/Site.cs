@@ -1,5 +1,6 @@
 // The update server's folder laid out as the launcher expects it, served by the stand-in server on a free
-// loopback port with UNITY_WEB_BASE pointed at it; the test home (tests.runsettings sets HOME) is emptied first.
+// loopback port with UNITY_WEB_BASE pointed at it; the install folder and the authorization
+// under the test home (tests.runsettings sets HOME) are removed first.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,10 +21,9 @@ public sealed class Site : IDisposable
 
     public Site(string extraZipEntry = null)
     {
-        string home = Path.GetDirectoryName(InstallPath);
-        if (Directory.Exists(home))
-            Directory.Delete(home, true);
-        Directory.CreateDirectory(home);
+        if (Directory.Exists(InstallPath))
+            Directory.Delete(InstallPath, true);
+        File.Delete(Path.Combine(InstallPath, "..", ".playerprefs"));
         var random = new Random(7);
         foreach (string extension in new[] { "pak", "ucas", "utoc" })
         {
@@ -60,7 +60,7 @@ public sealed class Site : IDisposable
     public string ZipPath => Path.Combine(Root, "fullpatch", "patch.zip");
 
     // Sizes and MD5s of the served files, written to the served manifest.json.
-    public void Describe()
+    void Describe()
     {
         var group = Manifest.files[0];
         (group.size, group.hash) = Of(group.file);

@@ -157,24 +157,24 @@ namespace UnityEngine
         {
             var target = words.Length > 1 ? GameObject.all.FirstOrDefault(o => o.name == words[1]) : null;
             var components = target?.components ?? new List<Component>();
-            if (words.FirstOrDefault() == "click")
+            switch (words.FirstOrDefault())
             {
-                foreach (var button in components.OfType<Button>().Where(b => b.interactable && target.activeSelf))
-                    button.onClick.Invoke();
-            }
-            else if (words.FirstOrDefault() == "select" && words.Length > 2)
-            {
-                foreach (var dropdown in components.OfType<TMP_Dropdown>())
-                    dropdown.value = int.Parse(words[2]);
-            }
-            else if (words.FirstOrDefault() == "show")
-            {
-                foreach (var gameObject in GameObject.all)
-                {
-                    Console.WriteLine($"{gameObject.name} ({(gameObject.activeSelf ? "active" : "inactive")})");
-                    foreach (var text in gameObject.components.OfType<TMP_Text>())
-                        Console.WriteLine("    " + text.text?.Replace("\n", "\n    "));
-                }
+                case "click":
+                    foreach (var button in components.OfType<Button>().Where(b => b.interactable && target.activeSelf))
+                        button.onClick.Invoke();
+                    break;
+                case "select" when words.Length > 2:
+                    foreach (var dropdown in components.OfType<TMP_Dropdown>())
+                        dropdown.value = int.Parse(words[2]);
+                    break;
+                case "show":
+                    foreach (var gameObject in GameObject.all)
+                    {
+                        Console.WriteLine($"{gameObject.name} ({(gameObject.activeSelf ? "active" : "inactive")})");
+                        foreach (var text in gameObject.components.OfType<TMP_Text>())
+                            Console.WriteLine("    " + text.text?.Replace("\n", "\n    "));
+                    }
+                    break;
             }
         }
     }

@@ -110,9 +110,7 @@ namespace UnityEngine.Networking
                         result = Result.ProtocolError;
                         return;
                     }
-                    expected = response.Content.Headers.ContentLength ?? -1;
-                    if (method == "HEAD")
-                        expected = 0;
+                    expected = method == "HEAD" ? 0 : response.Content.Headers.ContentLength ?? -1;
                     using (var body = await response.Content.ReadAsStreamAsync())
                     using (var output = downloadHandler?.Open() ?? Stream.Null)
                     {
