@@ -1,6 +1,6 @@
 // The update server's folder laid out as the launcher expects it, served by the stand-in server on a free
 // loopback port with UNITY_WEB_BASE pointed at it; the install folder and the authorization
-// under the test home (tests.runsettings sets HOME) are removed first.
+// under the test home (Tests.csproj sets HOME) are removed first.
 using System;
 using System.Collections.Generic;
 using System.IO;
