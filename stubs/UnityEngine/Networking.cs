@@ -1,6 +1,7 @@
 // Stand-in for Unity's web requests (UnityEngine.Networking): real HTTP through System.Net.Http on a background
 // task, so that frames go on while it runs. The setting UNITY_WEB_BASE (for example http://127.0.0.1:8080), when
-// set, sends every request to that base with the path and query of its URL.
+// set, sends every request to that base with the path and query of its URL. As in Unity, the download handler gets
+// the body of an error answer too.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -104,12 +105,6 @@ namespace UnityEngine.Networking
                     responseCode = (long)response.StatusCode;
                     foreach (var header in response.Headers.Concat(response.Content.Headers))
                         responseHeaders[header.Key] = string.Join(", ", header.Value);
-                    if (!response.IsSuccessStatusCode)
-                    {
-                        error = $"HTTP/1.1 {responseCode} {response.ReasonPhrase}";
-                        result = Result.ProtocolError;
-                        return;
-                    }
                     expected = method == "HEAD" ? 0 : response.Content.Headers.ContentLength ?? -1;
                     using (var body = await response.Content.ReadAsStreamAsync())
                     using (var output = downloadHandler?.Open() ?? Stream.Null)
@@ -124,6 +119,12 @@ namespace UnityEngine.Networking
                     }
                     if (received < expected)
                         throw new IOException("The connection closed before the whole body arrived.");
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        error = $"HTTP/1.1 {responseCode} {response.ReasonPhrase}";
+                        result = Result.ProtocolError;
+                        return;
+                    }
                     result = Result.Success;
                 }
             }
