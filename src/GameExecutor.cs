@@ -41,7 +41,7 @@ public static class GameExecutor
     {
         var result = new FindExecutableResult { Success = false };
         progressText.text = "Localizando executável da Aplicação...";
-        string[] exeFiles = Directory.GetFiles(installPath, "*.exe", SearchOption.AllDirectories);
+        string[] exeFiles = Directory.GetFiles(installPath, "VirtualShowRoom.exe", SearchOption.AllDirectories);
         if (exeFiles.Length > 0)
         {
             result.Success = true;

@@ -66,7 +66,10 @@ public static class NexusGuardDownloader
 
             yield return DownloadFile(fileUrl, destinationPath, file, progressBar, fileNameText, progressPercentText, speedText);
             if (LastDownloadResult.ErrorMessage != null)
+            {
+                File.Delete(destinationPath);
                 yield break;
+            }
             processedFiles++;
             progressBar.value = (float)processedFiles / totalFiles;
         }

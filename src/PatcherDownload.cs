@@ -28,6 +28,7 @@ public class PatcherDownload : MonoBehaviour
 
     private bool isDownloading = false;
     private Coroutine downloadCoroutine;
+    private Coroutine patchingCoroutine;
     private bool wasInterrupted = false;
 
     void Start()
@@ -53,14 +54,14 @@ public class PatcherDownload : MonoBehaviour
         authManager.OnAuthorized += StartPatchingIfAuthorized;
         if (authManager.IsAlreadyAuthorized())
         {
-            StartCoroutine(RunPatchingProcess());
+            patchingCoroutine = StartCoroutine(RunPatchingProcess());
         }
         StartCoroutine(MonitorConnection());
     }
 
     private void StartPatchingIfAuthorized()
     {
-        StartCoroutine(RunPatchingProcess());
+        patchingCoroutine = StartCoroutine(RunPatchingProcess());
     }
 
     private void InitializePathsAndDirectories()
@@ -217,6 +218,7 @@ public class PatcherDownload : MonoBehaviour
                 {
                     Debug.Log("Conexão perdida, parando download...");
                     StopCoroutine(downloadCoroutine);
+                    StopCoroutine(patchingCoroutine);
                     downloadCoroutine = null;
                     wasInterrupted = true;
                     isDownloading = false;
@@ -242,7 +244,7 @@ public class PatcherDownload : MonoBehaviour
                     {
                         Debug.Log("Nenhum download interrompido encontrado, reiniciando processo...");
                         wasInterrupted = false;
-                        StartCoroutine(RunPatchingProcess());
+                        patchingCoroutine = StartCoroutine(RunPatchingProcess());
                     }
                 }
             }
@@ -277,14 +279,6 @@ public class PatcherDownload : MonoBehaviour
         isDownloading = true;
         wasInterrupted = false;
 
-        downloadCoroutine = StartCoroutine(ZipDownloader.DownloadAndExtractZip(
-            installPath, 
-            progressBar, 
-            fileNameText, 
-            progressPercentText, 
-            speedText,
-            "https://update.patchserver.example/fullpatch/patch.zip",
-            connectionStatusText
-        ));
+        patchingCoroutine = StartCoroutine(RunPatchingProcess());
     }
 }

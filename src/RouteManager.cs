@@ -39,6 +39,9 @@ public class RouteManager : MonoBehaviour
 
     public void Voltar()
     {
+        if (historico.Count == 0)
+            return;
+
         if (telaAtual != null)
             telaAtual.SetActive(false);
 

@@ -76,6 +76,7 @@ public static class ZipDownloader
         int totalEntries = archive.Entries.Count;
         int processedEntries = 0;
 
+        using (archive)
         foreach (var entry in archive.Entries)
         {
             string entryPath = Path.Combine(installPath, entry.FullName);
@@ -242,6 +243,7 @@ public static class ZipDownloader
             Debug.Log("Arquivo temporário já completo, movendo para destino final.");
             try
             {
+                File.Delete(outputPath);
                 File.Move(tempPath, outputPath);
                 onBytesDownloaded?.Invoke(existingLength);
                 if (connectionStatusText != null)
@@ -352,6 +354,7 @@ public static class ZipDownloader
             {
                 if (File.Exists(tempPath))
                 {
+                    File.Delete(outputPath);
                     File.Move(tempPath, outputPath);
                     Debug.Log($"Download concluído, arquivo movido para {outputPath}");
                 }

@@ -22,7 +22,7 @@ public class ConnectionTests
     }
 
     [Fact]
-    public void WhenTheConnectionComesBackAPartialTempIsResumedWithARangeAndExtracted()
+    public void WhenTheConnectionComesBackAPartialTempIsResumedWithARangeAndThePatchGoesOnToTheGame()
     {
         using (var site = new Site())
         {
@@ -34,7 +34,8 @@ public class ConnectionTests
             Assert.Equal("Erro ao extrair patch: Falha ao baixar o patch completo.", scene.patcher.fileNameText.text);
 
             site.Start();
-            Assert.True(Engine.RunUntil(() => ZipDownloader.LastExtractionResult.Success, 10));
+            Assert.True(Engine.RunUntil(() => false, 30), "the game's start quits the launcher");
+            Assert.Equal("VirtualShowRoom pronto para iniciar!", scene.patcher.fileNameText.text);
             Assert.Equal(new[] { "HEAD /fullpatch/patch.zip", "GET /fullpatch/patch.zip bytes=1000-" }, site.Server.Requests.Where(request => request.Contains("patch.zip")));
             Assert.Equal(File.ReadAllBytes(Path.Combine(site.Root, Site.Paks + "pak")), File.ReadAllBytes(Path.Combine(Site.InstallPath, Site.Paks + "pak")));
             Assert.False(File.Exists(temp));

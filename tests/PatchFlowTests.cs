@@ -63,6 +63,36 @@ public class PatchFlowTests
     }
 
     [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void APatchZipLeftByAFailedExtractionIsReplacedByTheNewDownload(bool completeTemp)
+    {
+        using (var site = new Site())
+        {
+            Directory.CreateDirectory(Site.InstallPath);
+            File.WriteAllText(Installed("patch.zip"), "zip antigo");
+            if (completeTemp)
+                File.Copy(site.ZipPath, Installed("patch.zip.temp"));
+            Authorized();
+            Assert.True(Engine.RunUntil(() => ZipDownloader.LastExtractionResult.Success, 10));
+            Assert.True(File.Exists(Installed("VirtualShowRoom.exe")));
+        }
+    }
+
+    [Fact]
+    public void AGuardFileThatFailsToDownloadIsNotKept()
+    {
+        using (var site = new Site())
+        {
+            File.Delete(Path.Combine(site.Root, "team/NexusGuard/raw/main/NexusGuard.pdb"));
+            var scene = Authorized();
+            Assert.True(Engine.RunUntil(() => !scene.authorization.loadingPanel.activeSelf, 30));
+            Assert.Equal("Erro ao baixar NexusGuard: HTTP/1.1 404 Not Found", scene.patcher.fileNameText.text);
+            Assert.False(File.Exists(Installed("NexusGuard/NexusGuard.pdb")));
+        }
+    }
+
+    [Theory]
     [InlineData("path", "Erro: Caminho inválido no manifest remoto para ../fora.pak")]
     [InlineData("size", "Erro: Tamanho inválido para " + Site.Paks + "ucas. Esperado: 200009, Obtido: 200008")]
     [InlineData("md5", "Erro: Hash inválido para " + Site.Paks + "ucas. Esperado: 00000000000000000000000000000000")]
@@ -95,6 +125,7 @@ public class PatchFlowTests
         using (new Site())
         {
             string empty = Directory.CreateDirectory(Installed("vazia")).FullName;
+            File.WriteAllBytes(Path.Combine(empty, "Desinstalar.exe"), new byte[1]);
             var text = new GameObject("Texto").AddComponent<TextMeshProUGUI>();
             var playButton = new GameObject("Jogar").AddComponent<Button>();
             playButton.interactable = false;

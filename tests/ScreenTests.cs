@@ -28,6 +28,8 @@ public class ScreenTests : IDisposable
         Assert.Equal(new[] { false, true }, Shown(telas));
         scene.routes.botaoVoltar.onClick.Invoke();
         Assert.Equal(new[] { true, false }, Shown(telas));
+        scene.routes.botaoVoltar.onClick.Invoke();
+        Assert.Equal(new[] { true, false }, Shown(telas));
     }
 
     [Fact]
