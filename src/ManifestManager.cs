@@ -63,7 +63,6 @@ public static class ManifestManager
         TMP_Text speedText)
     {
         LastUpdateResult = new UpdateResult { Success = false, ErrorMessage = null };
-        string localManifestPath = Path.Combine(installPath, "manifest.json");
         fileNameText.text = "Verificando manifest remoto...";
 
         Debug.Log($"Baixando manifest remoto de: {manifestUrl}");
@@ -153,7 +152,6 @@ public static class ManifestManager
         Debug.Log($"Baixando {filesToDownload.Count} grupos de arquivos ({totalBytesToDownload} bytes totais).");
 
         long downloadedBytes = 0;
-        int processedFiles = 0;
         foreach (var fileEntry in filesToDownload)
         {
             yield return ProcessFileDownload(fileEntry.file, fileEntry.size, fileEntry.hash, installPath, progressBar, fileNameText, progressPercentText, speedText, downloadedBytes, totalBytesToDownload);
@@ -171,7 +169,6 @@ public static class ManifestManager
                 yield break;
             downloadedBytes += fileEntry.utoc.size;
 
-            processedFiles++;
             progressBar.value = (float)downloadedBytes / totalBytesToDownload;
         }
 
@@ -276,7 +273,6 @@ public static class ManifestManager
                 float lastTime = Time.time;
                 while (!operation.isDone)
                 {
-                    float currentFileProgress = request.downloadProgress;
                     float totalProgress = (float)(currentDownloadedBytes + (long)request.downloadedBytes) / totalBytesToDownload;
                     progressBar.value = totalProgress;
                     fileNameText.text = $"Baixando {Path.GetFileName(fileName)}";
