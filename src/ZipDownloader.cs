@@ -87,7 +87,6 @@ public static class ZipDownloader
                 {
                     fileNameText.text = LastExtractionResult.ErrorMessage;
                 }
-                archive.Dispose();
                 yield break;
             }
             string entryDir = Path.GetDirectoryName(entryPath);
@@ -118,7 +117,6 @@ public static class ZipDownloader
                     {
                         fileNameText.text = LastExtractionResult.ErrorMessage;
                     }
-                    archive.Dispose();
                     yield break;
                 }
 
@@ -144,7 +142,6 @@ public static class ZipDownloader
             }
         }
 
-        archive.Dispose();
         LastExtractionResult.Success = true;
 
         // Tenta excluir o ZIP, mas ignora se falhar
@@ -296,7 +293,7 @@ public static class ZipDownloader
                 }
 
                 // Calcula velocidade de download
-                float currentBytes = (float)(existingLength + (long)downloadRequest.downloadedBytes);
+                float currentBytes = existingLength + (long)downloadRequest.downloadedBytes;
                 float bytesDelta = currentBytes - lastBytes;
                 float timeDelta = Time.time - lastTime;
                 if (timeDelta > 0.2f)
